@@ -1,0 +1,51 @@
+using System.Diagnostics.CodeAnalysis;
+using System.Windows;
+
+namespace SAM1.Controls
+{
+    [SuppressMessage("ReSharper", "RedundantExtendsListEntry")]
+    public partial class WaitDialog
+    {
+        private static WaitDialog _waitDialog;
+
+        public WaitDialog()
+        {
+            InitializeComponent();
+            Owner = Application.Current.MainWindow;
+        }
+
+        public static void ShowWaitForm(string text, Window owner = null)
+        {
+            if (_waitDialog == null)
+            {
+                _waitDialog = new WaitDialog();
+            }
+
+            if (owner == null)
+            {
+                owner = (MainWindow)Application.Current.MainWindow;
+            }
+
+            _waitDialog.TextBox.Text = text;
+            _waitDialog.Owner = owner;
+
+            owner.IsEnabled = false;
+            if (owner is MainWindow) ((MainWindow)owner).SetStyleShowDialog(true);
+            _waitDialog.Show();
+        }
+
+        public static void CloseWaitForm()
+        {
+            if (_waitDialog != null)
+            {
+                _waitDialog.Owner.IsEnabled = true;
+                _waitDialog.Hide();
+
+                if (_waitDialog.Owner is MainWindow)
+                    ((MainWindow)_waitDialog.Owner).SetStyleShowDialog(false);
+
+                _waitDialog = null;
+            }
+        }
+    }
+}

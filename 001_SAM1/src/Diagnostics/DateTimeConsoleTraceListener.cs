@@ -1,0 +1,51 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+
+namespace Diagnostics
+{
+    /// <summary>
+    /// Only WriteLine is overridden, so Write calls reach the console without a time stamp.
+    /// </summary>
+    public class DateTimeConsoleTraceListener : ConsoleTraceListener
+    {
+        private string Text(string message)
+        {
+            // Prefixes local wall-clock time with milliseconds, e.g. "14:05:09.123 Started".
+            return System.DateTime.Now.ToString("HH:mm:ss.fff ")
+                    + message;
+        }
+
+        public override void WriteLine(string message)
+        {
+            base.WriteLine(Text(message));
+        }
+    }
+
+    public class DateTimeTextWriterTraceListener : TextWriterTraceListener
+    {
+        private string _fileName;
+        public DateTimeTextWriterTraceListener(string fileName)
+            : base(fileName)
+        {
+            _fileName = fileName;
+        }
+
+        public override void WriteLine(string message)
+        {
+            try
+            {
+                // Lines are written only while the file exists, and any write failure is swallowed
+                // so a trace call never throws into its caller.
+                if(File.Exists(_fileName))
+                {
+                    base.WriteLine(System.DateTime.Now.ToString("HH:mm:ss.fff ") + message);
+                }
+            }
+            catch(Exception)
+            {
+
+            }
+        }
+    }
+}
