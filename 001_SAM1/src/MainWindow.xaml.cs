@@ -1,6 +1,5 @@
 using SAM1.Communication;
 using SAM1.Controls;
-using SAM1.DAL;
 using SerialNumberManager;
 using System;
 using System.IO;
@@ -20,7 +19,6 @@ using SAM1.Properties;
 using static SAM1.Communication.SAM_Communication;
 using System.Security.Principal;
 using MaterialDesignThemes.Wpf;
-using PInvoke;
 
 namespace SAM1
 {

@@ -1,4 +1,3 @@
-using PInvoke;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

@@ -1,6 +1,5 @@
-using MahApps.Metro.Controls.Dialogs;
-using SAM1.Communication.SAM_Communication;
-using SAM1.Communication.SAM_Configuration;
+using SAM1.Communication;
+using static SAM1.Communication.SAM_Configuration;
 using SAM1.Properties;
 using SerialNumberManager;
 using System;

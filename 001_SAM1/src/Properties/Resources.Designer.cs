@@ -173,6 +173,12 @@ namespace SAM1.Properties {
             }
         }
         
+        public static string EnterValidNumber {
+            get {
+                return ResourceManager.GetString("EnterValidNumber", resourceCulture);
+            }
+        }
+        
         public static string ExtraSensor_A01NYUB {
             get {
                 return ResourceManager.GetString("ExtraSensor_A01NYUB", resourceCulture);
@@ -548,6 +554,18 @@ namespace SAM1.Properties {
         public static string TestFrequency_Period_96 {
             get {
                 return ResourceManager.GetString("TestFrequency_Period_96", resourceCulture);
+            }
+        }
+        
+        public static string TimeLimitSensor1ValidateInfo {
+            get {
+                return ResourceManager.GetString("TimeLimitSensor1ValidateInfo", resourceCulture);
+            }
+        }
+        
+        public static string TimeLimitSensor2ValidateInfo {
+            get {
+                return ResourceManager.GetString("TimeLimitSensor2ValidateInfo", resourceCulture);
             }
         }
         
