@@ -181,10 +181,13 @@ namespace SAM1.Communication
 
             if (written.Result == CommunicationResult.OK)
             {
-                // Keeps streaming modem check lines until a read fails with something other than a
-                // timeout. Timeouts only mean the device is idle, so the loop waits again.
+                // Keeps streaming modem check lines until StopOnLineWork asks for cancellation or a
+                // read fails with something other than a timeout. Timeouts only mean the device is
+                // idle, so the loop waits again.
                 while (true)
                 {
+                    if (_cancellationTokenSource.IsCancellationRequested)
+                        return;
                     // nessesaryLength -1 means a read ends only once data stops arriving, not at a
                     // set byte count.
                     var result = DataRead(out byte[] response, _cancellationTokenSource.Token, 1000, -1);
@@ -704,7 +707,7 @@ namespace SAM1.Communication
 
         /// <summary>
         /// Blocks until the running task finishes its current request, which can take up to about
-        /// 5.5 s for a sensor read.
+        /// 5.5 s for a sensor read and about 1 s for a diagnostic read.
         /// </summary>
         public void StopOnLineWork()
         {
