@@ -74,6 +74,11 @@ namespace MahApps.Metro.Controls
             DependencyProperty.Register(nameof(Value), typeof(double?), typeof(NumericUpDown),
                 new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, OnValueChanged));
 
+        /// <summary>
+        /// Set while the text sets Value, so that the text the user is typing stays as it is.
+        /// </summary>
+        private bool settingValueFromText;
+
         public double? Value
         {
             get { return (double?)GetValue(ValueProperty); }
@@ -83,27 +88,18 @@ namespace MahApps.Metro.Controls
         private static void OnValueChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             var box = (NumericUpDown)d;
-            string text = box.Value?.ToString(CultureInfo.CurrentCulture) ?? string.Empty;
-            if (box.Text != text)
+            if (!box.settingValueFromText)
             {
-                box.Text = text;
+                box.Text = box.Value?.ToString(CultureInfo.CurrentCulture) ?? string.Empty;
             }
         }
 
         protected override void OnTextChanged(TextChangedEventArgs e)
         {
             base.OnTextChanged(e);
-            if (double.TryParse(Text, NumberStyles.Float, CultureInfo.CurrentCulture, out double parsed))
-            {
-                if (Value != parsed)
-                {
-                    Value = parsed;
-                }
-            }
-            else if (Value != null)
-            {
-                Value = null;
-            }
+            settingValueFromText = true;
+            Value = double.TryParse(Text, NumberStyles.Float, CultureInfo.CurrentCulture, out double parsed) ? parsed : (double?)null;
+            settingValueFromText = false;
         }
 
         protected override void OnPreviewKeyDown(KeyEventArgs e)
