@@ -432,7 +432,7 @@ namespace SAM1
             }
             catch (Exception wex)
             {
-
+                ShowWorning(Properties.Resources.WindowUpdate_StatuErrror);
             }
 
             SAM_Finder.StartFind();
@@ -466,7 +466,10 @@ namespace SAM1
             SAM_Finder.StopFind();
 
             if (SAM_Communication.Detector == null)
+            {
+                SAM_Finder.StartFind();
                 return;
+            }
             var configuration = JsonConvert.DeserializeObject<SAM_Configuration>(JsonConvert.SerializeObject(SAM_Communication.Detector.Configuration));
 
             SAM_Communication.DestroyDetector();
@@ -480,7 +483,7 @@ namespace SAM1
             }
             catch (Exception wex)
             {
-
+                ShowWorning(Properties.Resources.WindowUpdate_StatuErrror);
             }
 
             SAM_Finder.StartFind();

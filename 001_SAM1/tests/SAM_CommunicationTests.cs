@@ -87,7 +87,10 @@ namespace SAM1.Tests
         {
             JObject data = DeviceData();
             data["configuration"] = "{ not json";
-            Assert.False(new SAM_Communication().TryConnectToPort(Start(data).PortPath));
+            var badReply = new SAM_Communication();
+            Assert.False(badReply.TryConnectToPort(Start(data).PortPath));
+            // The port was closed again, so nothing more reaches the device.
+            Assert.False(badReply.ResetDevice());
 
             using (DeviceStandIn silent = DeviceStandIn.Silent())
             {

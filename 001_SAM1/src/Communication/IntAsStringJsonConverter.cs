@@ -34,8 +34,8 @@ namespace SAM1.Communication
 
         public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
         {
-            // Casts the value to string, so a boxed integer becomes null here.
-            JToken.FromObject(value as string).WriteTo(writer);
+            // Writes the integer as a JSON string, e.g. 5 as "5", in the invariant culture.
+            JToken.FromObject(Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture)).WriteTo(writer);
         }
 
         readonly JsonSerializer defaultSerializer = new JsonSerializer();

@@ -17,8 +17,8 @@ namespace SAM1.Communication
 {
     class NewVersionDownloader
     {
-        private const string softwarePath = "http://updates.example/download.php?grupa=SAM1";
-        private const string firmwarePath = "http://updates.example/download.php?grupa=SAM1Firmware";
+        private const string softwarePath = "https://updates.example/download.php?grupa=SAM1";
+        private const string firmwarePath = "https://updates.example/download.php?grupa=SAM1Firmware";
         public static string localFirmvareFileVersion;
 
         public static void init()
@@ -161,6 +161,7 @@ namespace SAM1.Communication
 
         static void MyWebClient_DownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
         {
+            ((WebClient)sender).Dispose();
             try
             {
                 if (e.Cancelled)
@@ -298,7 +299,7 @@ namespace SAM1.Communication
                     else
                     {
                         newFileVerion = null;
-                        SetLocalFirmvareVersion(null);
+                        tryCheckLocalFileVerion();
                     }
                 }
             }
@@ -332,9 +333,10 @@ namespace SAM1.Communication
         {
             try
             {
-                WebClient webClient = new WebClient();
-                webClient.DownloadFile(new Uri(firmwarePath), tempURFPath);
-                webClient.Dispose();
+                using (WebClient webClient = new WebClient())
+                {
+                    webClient.DownloadFile(new Uri(firmwarePath), tempURFPath);
+                }
                 if (UnpackUrf(tempURFPath))
                 {
                     return true;
@@ -478,9 +480,9 @@ namespace SAM1.Communication
 
                 if (started)
                 {
+                    var txt = listSTLink.StandardOutput.ReadToEnd();
                     listSTLink.WaitForExit();   
 
-                    var txt = listSTLink.StandardOutput.ReadToEnd();
                     listSTLink.Close();
                     string[] lines = txt.Split(new[] { '\n' }, System.StringSplitOptions.RemoveEmptyEntries);
 
@@ -512,8 +514,12 @@ namespace SAM1.Communication
                 string arguments = "-c port=\"" + (portName ?? String.Empty).Replace("\"", String.Empty) + "\" -w \"" + hexFilePath.Replace("\"", String.Empty) + "\" -v -s";
                 var startInfo = new ProcessStartInfo(stlinkPath, arguments);
                 startInfo.UseShellExecute = false;
-                Process.Start(startInfo).WaitForExit();
-                return true;
+                using (var process = Process.Start(startInfo))
+                {
+                    process.WaitForExit();
+                    // The tool exits with a non-zero code when it cannot flash or verify the file.
+                    return process.ExitCode == 0;
+                }
             }
             catch (Exception e)
             {

@@ -131,9 +131,9 @@ namespace SAM1.Communication
                 // Received bytes are appended one at a time to reciveData, which the read loop
                 // polls.
                 m_serialPort.DataReceived += M_serialPort_DataReceived;
-                if (m_serialPort.Open())
+                if (m_serialPort.Open() && _ReadConfiguration())
                 {
-                    return _ReadConfiguration();
+                    return true;
                 }
             }
             catch (Exception ex)
@@ -528,7 +528,10 @@ namespace SAM1.Communication
                 // The receive list is cleared before writing, so stale bytes are not read as the
                 // new reply. This is why concurrent requests on one port interfere.
                 m_serialPort.Flush();
-                reciveData.Clear();
+                lock (reciveData)
+                {
+                    reciveData.Clear();
+                }
                 m_serialPort.Write(dataToSend);
                 Trace.WriteLine("DeviceSerialPortInterface3.WriteData PC->COM: " + dataToSend.Length.ToString() + " byte OK");
                 return Task.FromResult(CommunicationResult.OK);

@@ -16,8 +16,8 @@ namespace SAM1.Controls
 
         private void DiagnosticControl_Loaded(object sender, RoutedEventArgs e)
         {
-            // Subscribes each time the control loads and never unsubscribes, so loading it again
-            // adds another handler.
+            // Removed first, so loading the control again does not add a second handler.
+            Communication.SAM_Communication.Detector.onDiagnosticUpdate -=Detector_onDiagnosticUpdate;
             Communication.SAM_Communication.Detector.onDiagnosticUpdate +=Detector_onDiagnosticUpdate;
             Communication.SAM_Communication.Detector.RunDiagnostic();
         }

@@ -27,6 +27,7 @@ namespace SAM1.Controls
             }
 
             _waitDialog.TextBox.Text = text;
+            if (_waitDialog.IsVisible && _waitDialog.Owner != owner) _waitDialog.Owner.IsEnabled = true;
             _waitDialog.Owner = owner;
 
             owner.IsEnabled = false;
@@ -39,10 +40,10 @@ namespace SAM1.Controls
             if (_waitDialog != null)
             {
                 _waitDialog.Owner.IsEnabled = true;
-                _waitDialog.Hide();
 
                 if (_waitDialog.Owner is MainWindow)
                     ((MainWindow)_waitDialog.Owner).SetStyleShowDialog(false);
+                _waitDialog.Close();
 
                 _waitDialog = null;
             }

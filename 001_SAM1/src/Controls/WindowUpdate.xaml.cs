@@ -50,6 +50,9 @@ namespace SAM1.Controls
 
         private void WindowUpdate_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
+            // Closed from the title bar too: the timer and the wait for boot mode stop with the window.
+            timer.Stop();
+            _cancellationTokenSource?.Cancel();
         }
 
         void Device_onUpdateProgress(int percent)

@@ -42,8 +42,9 @@ namespace SAM1.Controls
         /// <summary>
         /// Converts between the start hour stored in the configuration and the hour shown in the
         /// editor, using only the whole hours of the selected zone's base offset. Example: stored
-        /// 10 with a UTC+2 zone shows 8, and saving 8 stores 10 again. Daylight saving and
-        /// half-hour offsets are not taken into account.
+        /// 10 with a UTC+2 zone shows 8, and saving 8 stores 10 again. Hours wrap at midnight, so
+        /// stored 1 with UTC+2 shows 23. Daylight saving and half-hour offsets are not taken into
+        /// account.
         /// </summary>
         private int TimeInUTC
         {
@@ -52,7 +53,7 @@ namespace SAM1.Controls
                 if (comboBoxLocalisation.SelectedItem is TimeZoneInfo item)
                 {
                     int val = SAM_Communication.Detector.Configuration.startTime;
-                    return val - item.BaseUtcOffset.Hours;
+                    return (val - item.BaseUtcOffset.Hours + 24) % 24;
                 }
                 // With no time zone selected the stored hour is shown unchanged.
                 return SAM_Communication.Detector.Configuration.startTime ;
@@ -61,7 +62,7 @@ namespace SAM1.Controls
             {
                 if (comboBoxLocalisation.SelectedItem is TimeZoneInfo item)
                 {                    
-                    SAM_Communication.Detector.Configuration.startTime = value + item.BaseUtcOffset.Hours;
+                    SAM_Communication.Detector.Configuration.startTime = (value + item.BaseUtcOffset.Hours + 24) % 24;
                 }
                 else
                     SAM_Communication.Detector.Configuration.startTime = value ;

@@ -39,6 +39,9 @@ namespace SAM1.Controls
             }
 
             _waitDialog.TextBox.Text = text;
+            // A dialog still open for another owner gives that owner back first.
+            if (_waitDialog.IsVisible && _waitDialog.Owner != owner)
+                _waitDialog.Owner.IsEnabled = true;
             _waitDialog.Owner = owner;
             // Disables the owner instead of using ShowDialog, so Show returns at once and the
             // caller keeps running.
@@ -71,14 +74,14 @@ namespace SAM1.Controls
         {
             if (_waitDialog != null)
             {
-                // The owner is re-enabled before the dialog is hidden, so focus can return to it.
+                // The owner is re-enabled before the dialog is closed, so focus can return to it.
                 _waitDialog.Owner.IsEnabled = true;
-                _waitDialog.Hide();
 
                 if(_waitDialog.Owner is MainWindow)
                 {
                     ((MainWindow)_waitDialog.Owner).SetStyleShowDialog(false);
                 }
+                _waitDialog.Close();
                 // The instance is dropped after closing, so the next show builds a new window with
                 // its progress reset.
                 _waitDialog = null;

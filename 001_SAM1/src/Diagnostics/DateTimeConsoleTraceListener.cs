@@ -35,9 +35,10 @@ namespace Diagnostics
         {
             try
             {
-                // Lines are written only while the file exists, and any write failure is swallowed
-                // so a trace call never throws into its caller.
-                if(File.Exists(_fileName))
+                // Writer opens the file on first use, creating it if it does not exist yet, and is
+                // null when it cannot be opened. Any write failure is swallowed so a trace call
+                // never throws into its caller.
+                if(Writer != null)
                 {
                     base.WriteLine(System.DateTime.Now.ToString("HH:mm:ss.fff ") + message);
                 }
