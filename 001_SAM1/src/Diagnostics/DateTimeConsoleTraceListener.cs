@@ -1,6 +1,5 @@
 using System;
 using System.Diagnostics;
-using System.IO;
 
 namespace Diagnostics
 {
@@ -24,11 +23,9 @@ namespace Diagnostics
 
     public class DateTimeTextWriterTraceListener : TextWriterTraceListener
     {
-        private string _fileName;
         public DateTimeTextWriterTraceListener(string fileName)
             : base(fileName)
         {
-            _fileName = fileName;
         }
 
         public override void WriteLine(string message)
