@@ -8,8 +8,6 @@ using System.Reflection;
 using System.Threading.Tasks;
 
 using Newtonsoft.Json;
-using Diagnostics = System.Diagnostics;
-using Timers = System.Timers;
 
 
 
@@ -462,10 +460,10 @@ namespace SAM1.Communication
         public static string DetectBootMode()
         {
             ProcessStartInfo si;
-            Diagnostics::Process listSTLink;
+            Process listSTLink;
             try
             {
-                listSTLink = new Diagnostics::Process();
+                listSTLink = new Process();
                 si = new ProcessStartInfo();
                 si.WindowStyle = ProcessWindowStyle.Hidden;
                 si.CreateNoWindow = true;
@@ -506,13 +504,12 @@ namespace SAM1.Communication
         {
             try
             {
-                var stlinkPath = NewVersionDownloader.stmPath;
                 if(String.IsNullOrEmpty(hexFilePath))
                 {
                     return false;
                 }
                 string arguments = "-c port=\"" + (portName ?? String.Empty).Replace("\"", String.Empty) + "\" -w \"" + hexFilePath.Replace("\"", String.Empty) + "\" -v -s";
-                var startInfo = new ProcessStartInfo(stlinkPath, arguments);
+                var startInfo = new ProcessStartInfo(stmPath, arguments);
                 startInfo.UseShellExecute = false;
                 using (var process = Process.Start(startInfo))
                 {
