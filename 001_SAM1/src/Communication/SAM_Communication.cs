@@ -255,8 +255,7 @@ namespace SAM1.Communication
                     tempStr = tempStr.Substring(OK_RESPONSE.Length);
                     try
                     {
-                        SAM_Configuration tempConfig = Newtonsoft.Json.JsonConvert.DeserializeObject<SAM_Configuration>(tempStr);
-                        Configuration = tempConfig;
+                        Configuration = Newtonsoft.Json.JsonConvert.DeserializeObject<SAM_Configuration>(tempStr);
                         // Values below 1 are raised to 1, so a reply without pcbVersion (int
                         // default 0) still gives a valid version.
                         if (Configuration.pcbVersion < 1)
@@ -329,14 +328,7 @@ namespace SAM1.Communication
             {
                 if (Encoding.ASCII.GetString(response).StartsWith(OK_RESPONSE))
                 {
-                    try
-                    {
-                        return true;
-                    }
-                    catch (Exception ex)
-                    {
-                        System.Diagnostics.Trace.WriteLine("SAM_Communication.ResetDevice: ex: " + ex.Message);
-                    }
+                    return true;
                 }
                 else
                 {
@@ -387,18 +379,9 @@ namespace SAM1.Communication
             // other characters are encoded as "?".
             if (WriteAndRead(SENDConfig_REQUEST(str), out byte[] response, _cancellationTokenSource.Token, 1000) == CommunicationResult.OK)
             {
-                string tempStr = Encoding.ASCII.GetString(response);
-                if (tempStr.StartsWith(OK_RESPONSE))
+                if (Encoding.ASCII.GetString(response).StartsWith(OK_RESPONSE))
                 {
-                    tempStr = tempStr.Substring(OK_RESPONSE.Length);
-                    try
-                    {
-                        return true;
-                    }
-                    catch (Exception)
-                    {
-
-                    }
+                    return true;
                 }
             }
             return false;
@@ -439,18 +422,9 @@ namespace SAM1.Communication
             }
             if (WriteAndRead(SENDFactoryConfig_REQUEST(str), out byte[] response, _cancellationTokenSource.Token, 1000) == CommunicationResult.OK)
             {
-                string tempStr = Encoding.ASCII.GetString(response);
-                if (tempStr.StartsWith(OK_RESPONSE))
+                if (Encoding.ASCII.GetString(response).StartsWith(OK_RESPONSE))
                 {
-                    tempStr = tempStr.Substring(OK_RESPONSE.Length);
-                    try
-                    {
-                        return true;
-                    }
-                    catch (Exception)
-                    {
-
-                    }
+                    return true;
                 }
             }
             return false;
