@@ -356,7 +356,7 @@ namespace SAM1
         {
             SAM1.Controls.ProgressDialog.ShowProgressForm(Properties.Resources.DownloadingUpdate, this);
 
-            Task<bool> task = Task.Run(() =>
+            Task.Run(() =>
             {
                 return NewVersionDownloader.DownloadNewVersionApplication();
             });
@@ -366,7 +366,7 @@ namespace SAM1
         {
             if (ok)
             {
-                Task t = Task.Run(() =>
+                Task.Run(() =>
                 {
                     System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo { UseShellExecute = true, FileName = textInfo });
                 });
@@ -403,10 +403,8 @@ namespace SAM1
 
             if (String.IsNullOrEmpty(firmvare) && String.IsNullOrEmpty(appVersion))
             {
-                {
-                    ShowNotifer(Properties.Resources.NoFoundAnyUpdate);
-                    return;
-                }
+                ShowNotifer(Properties.Resources.NoFoundAnyUpdate);
+                return;
             }
             if (!String.IsNullOrEmpty(firmvare))
             {
