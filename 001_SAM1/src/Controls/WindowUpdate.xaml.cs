@@ -6,7 +6,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Threading;
-using NewVersionDownloader = SAM1.Communication.NewVersionDownloader;
 using SAM1.Communication;
 
 namespace SAM1.Controls
@@ -125,11 +124,11 @@ namespace SAM1.Controls
 
         private void Cb_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            if(sender is ComboBox)
+            if(sender is ComboBox comboBox)
             {
-                if((sender as ComboBox).SelectedValue is int)
+                if(comboBox.SelectedValue is int pcbVersion)
                 {
-                    if(FindHexFilePath((int)(sender as ComboBox).SelectedValue))
+                    if(FindHexFilePath(pcbVersion))
                     {
                         butStartUpdate.IsEnabled = true;
                         return;
