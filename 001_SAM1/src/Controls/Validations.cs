@@ -14,10 +14,9 @@ namespace SAM1.Controls
     {
         public override ValidationResult Validate(object value, CultureInfo cultureInfo)
         {
-            IPAddress address = null;
             // The value must be a non-empty string that parses as an IP address or forms a
             // syntactically valid host name. No name resolution is done.
-            if (!(value is string) || string.IsNullOrEmpty((string)value) || (!IPAddress.TryParse(value.ToString(), out address) && Uri.CheckHostName(value.ToString()) == UriHostNameType.Unknown))
+            if (!(value is string) || string.IsNullOrEmpty((string)value) || (!IPAddress.TryParse(value.ToString(), out _) && Uri.CheckHostName(value.ToString()) == UriHostNameType.Unknown))
             {
                 return new ValidationResult(false, Resources.MQTTSerwerValidationInfo);
             }
@@ -31,9 +30,8 @@ namespace SAM1.Controls
     {
         public override ValidationResult Validate(object value, CultureInfo cultureInfo)
         {
-            IPAddress address = null;
             // APN names are checked with the same IP or host name rule as the broker address.
-            if (!(value is string) || string.IsNullOrEmpty((string)value) || (!IPAddress.TryParse(value.ToString(), out address) && Uri.CheckHostName(value.ToString()) == UriHostNameType.Unknown))
+            if (!(value is string) || string.IsNullOrEmpty((string)value) || (!IPAddress.TryParse(value.ToString(), out _) && Uri.CheckHostName(value.ToString()) == UriHostNameType.Unknown))
             {
                 return new ValidationResult(false, Resources.APNValidationInfo);
             }
@@ -64,10 +62,9 @@ namespace SAM1.Controls
     {
         public override ValidationResult Validate(object value, CultureInfo cultureInfo)
         {
-            int parsedValue;
             // Requires at least four characters that parse as an int. A leading sign or
             // surrounding whitespace would still pass int.TryParse.
-            if (value == null || (value.ToString().Length < 4) || !int.TryParse(value.ToString(), out parsedValue))
+            if (value == null || (value.ToString().Length < 4) || !int.TryParse(value.ToString(), out _))
             {
                 return new ValidationResult(false, Resources.PINValidateInfo);
             }
