@@ -31,7 +31,7 @@ namespace SAM1.Controls
             _waitDialog.Owner = owner;
 
             owner.IsEnabled = false;
-            if (owner is MainWindow) ((MainWindow)owner).SetStyleShowDialog(true);
+            if (owner is MainWindow mainWindow) mainWindow.SetStyleShowDialog(true);
             _waitDialog.Show();
         }
 
@@ -41,8 +41,8 @@ namespace SAM1.Controls
             {
                 _waitDialog.Owner.IsEnabled = true;
 
-                if (_waitDialog.Owner is MainWindow)
-                    ((MainWindow)_waitDialog.Owner).SetStyleShowDialog(false);
+                if (_waitDialog.Owner is MainWindow mainWindow)
+                    mainWindow.SetStyleShowDialog(false);
                 _waitDialog.Close();
 
                 _waitDialog = null;

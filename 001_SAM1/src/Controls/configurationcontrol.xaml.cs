@@ -353,9 +353,9 @@ namespace SAM1.Controls
         /// </summary>
         private void buttonCheckDetector_Click(object sender, RoutedEventArgs e)
         {
-            if (Application.Current.MainWindow is MainWindow)
+            if (Application.Current.MainWindow is MainWindow mainWindow)
             {
-                ((MainWindow)Application.Current.MainWindow).RunDiagnosticView();
+                mainWindow.RunDiagnosticView();
             }
         }
 

@@ -47,9 +47,9 @@ namespace SAM1.Controls
             // caller keeps running.
             owner.IsEnabled = false;
 
-            if(owner is MainWindow)
+            if(owner is MainWindow mainWindow)
             {
-                ((MainWindow)owner).SetStyleShowDialog(true);
+                mainWindow.SetStyleShowDialog(true);
             }
             
             _waitDialog.Show();
@@ -77,9 +77,9 @@ namespace SAM1.Controls
                 // The owner is re-enabled before the dialog is closed, so focus can return to it.
                 _waitDialog.Owner.IsEnabled = true;
 
-                if(_waitDialog.Owner is MainWindow)
+                if(_waitDialog.Owner is MainWindow mainWindow)
                 {
-                    ((MainWindow)_waitDialog.Owner).SetStyleShowDialog(false);
+                    mainWindow.SetStyleShowDialog(false);
                 }
                 _waitDialog.Close();
                 // The instance is dropped after closing, so the next show builds a new window with
